@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+
+namespace DorreTro
+{
+    /// <summary>
+    /// Sin argumentos abre el asistente de instalación. Con /uninstall (Desinstalar.exe, copia de este programa)
+    /// desinstala: con ventana, o sin ella con /S.
+    /// </summary>
+    public static class Program
+    {
+        private const string UninstallPrefix = "GaltevioSoft_PuenteLAN_Desinstalar_";
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            bool uninstall = false, silent = false;
+            string dir = null;
+            foreach (string a in args)
+            {
+                if (a.Equals("/uninstall", StringComparison.OrdinalIgnoreCase)) uninstall = true;
+                else if (a.Equals("/S", StringComparison.OrdinalIgnoreCase)) silent = true;
+                else dir = a;
+            }
+            if (!uninstall)
+            {
+                Application.Run(new WizardForm(false, null));
+                return;
+            }
+            string self = Sys.SelfPath();
+            if (dir == null) dir = Path.GetDirectoryName(self);
+            // Desinstalar.exe can't delete itself or its folder while it runs, so it hands over to
+            // a copy in the temp folder, which ScheduleSelfDelete removes afterwards.
+            if (!Path.GetFileName(Path.GetDirectoryName(self)).StartsWith(UninstallPrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                string temp = Path.Combine(Path.GetTempPath(), UninstallPrefix + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(temp);
+                string copy = Path.Combine(temp, Path.GetFileName(self));
+                File.Copy(self, copy, true);
+                Process.Start(new ProcessStartInfo(copy, "/uninstall \"" + dir + "\"" + (silent ? " /S" : "")) { UseShellExecute = false });
+                return;
+            }
+            if (silent)
+            {
+                try { new Uninstaller(dir, false).Run(); }
+                catch (Exception ex) { SetupLog.Write("ERROR: " + ex); }
+            }
+            else Application.Run(new WizardForm(true, dir));
+            Uninstaller.ScheduleSelfDelete();
+        }
+    }
+}
