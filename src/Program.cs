@@ -16,8 +16,6 @@ namespace DorreTro
         [STAThread]
         public static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             bool uninstall = false, silent = false;
             string dir = null;
             foreach (string a in args)
@@ -28,7 +26,7 @@ namespace DorreTro
             }
             if (!uninstall)
             {
-                Application.Run(new WizardForm(false, null));
+                ShowWizard(false, null);
                 return;
             }
             string self = Sys.SelfPath();
@@ -49,8 +47,16 @@ namespace DorreTro
                 try { new Uninstaller(dir, false).Run(); }
                 catch (Exception ex) { SetupLog.Write("ERROR: " + ex); }
             }
-            else Application.Run(new WizardForm(true, dir));
+            else ShowWizard(true, dir);
             Uninstaller.ScheduleSelfDelete();
+        }
+
+        /// <summary>Windows Forms starts only here, so /S runs without a window.</summary>
+        private static void ShowWizard(bool uninstallMode, string dir)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new WizardForm(uninstallMode, dir));
         }
     }
 }

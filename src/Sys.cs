@@ -243,7 +243,7 @@ namespace DorreTro
         private static void Icacls(string dir, string grants)
         {
             if (Tool("icacls.exe", Q(dir) + " /inheritance:r /grant:r " + grants) != 0)
-                throw new InvalidOperationException("icacls no pudo cambiar los permisos.");
+                throw new InvalidOperationException("icacls no pudo cambiar los permisos");
         }
 
         /// <summary>Acceso directo .lnk con WScript.Shell; args e icon pueden ser null.</summary>
