@@ -342,7 +342,7 @@ namespace DorreTro
                         // True when no server is stored or the stored one is the preloaded
                         // address; only then may the preloaded key be added.
                         bool customOrBlank = curSrv == null || curSrv.Trim().Length == 0
-                            || string.Equals(curSrv.Trim(), "servidor-coordinacion.example:7600", StringComparison.OrdinalIgnoreCase);
+                            || string.Equals(curSrv.Trim(), "coordinador.example:7600", StringComparison.OrdinalIgnoreCase);
                         // An existing saved key is never overwritten.
                         if (customOrBlank && string.IsNullOrEmpty(curKey) && bakedKey.Length > 0)
                         {
@@ -361,7 +361,7 @@ namespace DorreTro
                         }
                         else                                             // servidor precargado (+ su clave, si la hay)
                         {
-                            opt["servidor"] = "servidor-coordinacion.example:7600";
+                            opt["servidor"] = "coordinador.example:7600";
                             opt["huella"] = "B7B6-9042-A43F-7A73-5AA2-69B3";
                             opt["clave"] = Sys.ProtectClient(bakedKey);
                             if (bakedKey.Length == 0) Warn("No se cargó la clave de acceso del servidor precargado: escríbala en Sistema → Configuración.");

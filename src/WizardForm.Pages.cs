@@ -11,7 +11,7 @@ namespace DorreTro {
             string comp = null;
             // Reads the component list recorded by an earlier install. Any failure to open or read
             // the key counts as "no record", so the file checks below are used instead.
-            try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\JalneRio\\PuenteLAN")) if (k != null) comp = k.GetValue("Components") as string; } catch {}
+            try { using (RegistryKey k = Registry.LocalMachine.OpenSubKey("SOFTWARE\\GaltevioSoft\\PuenteLAN")) if (k != null) comp = k.GetValue("Components") as string; } catch {}
             // Matching is by substring. A token that contains another token would also set the
             // shorter one's flag.
             if (comp != null) {
@@ -28,7 +28,7 @@ namespace DorreTro {
             // The client requires 64-bit Windows, so it is cleared regardless of what the registry
             // or defaults said.
             if (!Environment.Is64BitOperatingSystem) opts.Client = false;
-            opts.ClientAutoStart = Sys.TaskExists("JalneRio PuenteLAN (inicio de sesion)");
+            opts.ClientAutoStart = Sys.TaskExists("GaltevioSoft PuenteLAN (inicio de sesion)");
             opts.SupportService = Sys.ServiceExists("PuenteLANSoporte");
             opts.Port = Sys.ServerIniPort(opts.ServerIni());
             // An existing scheduled task decides the start mode, and the console task is checked
