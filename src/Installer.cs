@@ -548,6 +548,8 @@ namespace DorreTro
     /// </summary>
     public class Uninstaller
     {
+        /// <summary>Prefijo de la carpeta temporal desde la que corre la copia del desinstalador.</summary>
+        public const string TempCopyPrefix = "GaltevioSoft_PuenteLAN_Desinstalar_";
         private readonly string dir;
         private readonly bool purgeData;
         public Action<int, string> Progress;
@@ -720,7 +722,7 @@ namespace DorreTro
                 string args = "/c ping 127.0.0.1 -n 4 > nul & del /f /q \"" + self + "\"";
                 // Only a temporary folder with this prefix is removed, never the folder of an
                 // installed copy.
-                if (Path.GetFileName(tempDir).StartsWith("GaltevioSoft_PuenteLAN_Desinstalar_", StringComparison.OrdinalIgnoreCase))
+                if (Path.GetFileName(tempDir).StartsWith(TempCopyPrefix, StringComparison.OrdinalIgnoreCase))
                     args += " & rmdir /s /q \"" + tempDir + "\"";
                 Process.Start(new ProcessStartInfo(Sys.SysExe("cmd.exe"), args) { CreateNoWindow = true, UseShellExecute = false });
             }

@@ -11,8 +11,6 @@ namespace DorreTro
     /// </summary>
     public static class Program
     {
-        private const string UninstallPrefix = "GaltevioSoft_PuenteLAN_Desinstalar_";
-
         [STAThread]
         public static void Main(string[] args)
         {
@@ -33,9 +31,9 @@ namespace DorreTro
             if (dir == null) dir = Path.GetDirectoryName(self);
             // Desinstalar.exe can't delete itself or its folder while it runs, so it hands over to
             // a copy in the temp folder, which ScheduleSelfDelete removes afterwards.
-            if (!Path.GetFileName(Path.GetDirectoryName(self)).StartsWith(UninstallPrefix, StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFileName(Path.GetDirectoryName(self)).StartsWith(Uninstaller.TempCopyPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                string temp = Path.Combine(Path.GetTempPath(), UninstallPrefix + Guid.NewGuid().ToString("N"));
+                string temp = Path.Combine(Path.GetTempPath(), Uninstaller.TempCopyPrefix + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(temp);
                 string copy = Path.Combine(temp, Path.GetFileName(self));
                 File.Copy(self, copy, true);
