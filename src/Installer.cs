@@ -33,6 +33,8 @@ namespace DorreTro
                     dir = k.GetValue("InstallDir") as string;
                     version = k.GetValue("Version") as string;
                     // An empty or missing InstallDir means not installed, even if the key exists.
+                    // dir is then null, as callers take a non-null dir for a registered install.
+                    if (dir == "") dir = null;
                     return !string.IsNullOrEmpty(dir);
                 }
             }

@@ -306,12 +306,13 @@ namespace DorreTro
             return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), entropy, DataProtectionScope.LocalMachine));
         }
 
-        /// <summary>La clave guardada en la configuración del servidor, descifrada; "" si no tiene.</summary>
+        /// <summary>La clave guardada en la configuración del servidor, descifrada; "" si no tiene o si este equipo no puede descifrarla.</summary>
         public static string ServerIniKey(string ini)
         {
             string stored = IniGet(ini, "clave");
             if (string.IsNullOrEmpty(stored)) return "";
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), ServerEntropy, DataProtectionScope.LocalMachine));
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), ServerEntropy, DataProtectionScope.LocalMachine)); }
+            catch (Exception ex) when (ex is CryptographicException || ex is FormatException) { return ""; }
         }
 
         /// <summary>El puerto del servidor; 7600 si falta o no está entre 1 y 65535.</summary>

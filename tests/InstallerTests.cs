@@ -57,6 +57,40 @@ namespace DorreTro.Tests
         }
 
         [Fact]
+        public void UpdateKeepsAServerKeyThatThisMachineCannotRead()
+        {
+            using (var m = new Machine())
+            {
+                InstallOptions o = m.Everything();
+                o.ServerKeyChange = false;
+                o.ServerAutoStart = ServerStart.Gui;
+                string fromAnotherMachine = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("clave de otro equipo"));
+                Directory.CreateDirectory(o.ServerDataDir());
+                File.WriteAllLines(o.ServerIni(), new[] { "puerto=7600", "clave=" + fromAnotherMachine });
+                new Installer(o).Run();
+
+                Assert.Equal(fromAnotherMachine, Sys.IniGet(o.ServerIni(), "clave"));
+                Assert.Equal("", Sys.ServerIniKey(o.ServerIni()));
+            }
+        }
+
+        [Fact]
+        public void AnEmptyRegisteredFolderCountsAsNoInstall()
+        {
+            using (var m = new Machine())
+            {
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\GaltevioSoft\PuenteLAN"))
+                    k.SetValue("InstallDir", "");
+                string dir, version;
+                Assert.False(Installer.IsInstalled(out dir, out version));
+                Assert.Null(dir);
+                InstallOptions o = m.Everything();
+                new Installer(o).Run();
+                Assert.True(File.Exists(o.ClientExe()));
+            }
+        }
+
+        [Fact]
         public void FailedFreshInstallRollsBackWhatItCreated()
         {
             using (var m = new Machine())
