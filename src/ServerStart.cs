@@ -1,8 +1,3 @@
-using System;
-using System.Windows.Forms;
-using System.ServiceProcess;
-using System.Security.Principal;
-
 namespace DorreTro
 {
     /// <summary>
