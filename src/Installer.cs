@@ -328,10 +328,10 @@ namespace DorreTro
                     // folder are not changed.
                     if (!existed) Sys.RestrictDataDir(dataDir);
                     string cfg = Product.ClientConfigFile();
-                    string bakedKey = Sys.EmbeddedServerKey();           // clave del servidor precargado, si viene incluida
+                    string preloadedKey = Sys.EmbeddedServerKey();       // clave del servidor precargado, si viene incluida
                     // A key embedded in the installer takes precedence over the one typed on
                     // screen. A null typed key becomes "", so Length checks below never see null.
-                    if (string.IsNullOrEmpty(bakedKey)) bakedKey = o.ClientKey ?? "";
+                    if (string.IsNullOrEmpty(preloadedKey)) preloadedKey = o.ClientKey ?? "";
                     // An existing configuration is kept, and only a missing key may be filled in.
                     if (File.Exists(cfg))
                     {
@@ -342,12 +342,12 @@ namespace DorreTro
                         string curKey = Sys.IniGet(cfg, "clave");
                         // True when no server is stored or the stored one is the preloaded
                         // address; only then may the preloaded key be added.
-                        bool customOrBlank = curSrv == null || curSrv.Trim().Length == 0
+                        bool preloadedOrBlank = curSrv == null || curSrv.Trim().Length == 0
                             || string.Equals(curSrv.Trim(), "coordinador.example:7600", StringComparison.OrdinalIgnoreCase);
                         // An existing saved key is never overwritten.
-                        if (customOrBlank && string.IsNullOrEmpty(curKey) && bakedKey.Length > 0)
+                        if (preloadedOrBlank && string.IsNullOrEmpty(curKey) && preloadedKey.Length > 0)
                         {
-                            Sys.IniSet(cfg, new System.Collections.Generic.Dictionary<string, string> { { "clave", Sys.ProtectClient(bakedKey) } });
+                            Sys.IniSet(cfg, new System.Collections.Generic.Dictionary<string, string> { { "clave", Sys.ProtectClient(preloadedKey) } });
                             SetupLog.Write("Se agrego la clave del servidor precargado a la configuracion existente.");
                         }
                     }
@@ -364,8 +364,8 @@ namespace DorreTro
                         {
                             opt["servidor"] = "coordinador.example:7600";
                             opt["huella"] = "B7B6-9042-A43F-7A73-5AA2-69B3";
-                            opt["clave"] = Sys.ProtectClient(bakedKey);
-                            if (bakedKey.Length == 0) Warn("No se cargó la clave de acceso del servidor precargado: escríbala en Sistema → Configuración.");
+                            opt["clave"] = Sys.ProtectClient(preloadedKey);
+                            if (preloadedKey.Length == 0) Warn("No se cargó la clave de acceso del servidor precargado: escríbala en Sistema → Configuración.");
                         }
                         // Each new client is named after the machine.
                         opt["nombre"] = Environment.MachineName;
@@ -489,13 +489,13 @@ namespace DorreTro
 
         private void WriteRegistry(string ico, string unins)
         {
-            long estimatedKb = 0;
+            long estimatedBytes = 0;
             foreach (string m in manifest)
             {
                 if (!m.StartsWith("F|")) continue;
                 // Files that are missing or unreadable add nothing instead of aborting the
                 // registration.
-                try { estimatedKb += new FileInfo(m.Substring(2)).Length; } catch { }
+                try { estimatedBytes += new FileInfo(m.Substring(2)).Length; } catch { }
             }
             using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\GaltevioSoftPuenteLAN"))
             {
@@ -508,9 +508,8 @@ namespace DorreTro
                 k.SetValue("QuietUninstallString", "\"" + unins + "\" /uninstall /S");
                 // Uses the yyyyMMdd form that Windows reads for the install date.
                 k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
-                // The loop sums sizes in bytes; dividing by 1024 gives what this value receives.
-                // For example, 3,145,728 bytes becomes 3072.
-                k.SetValue("EstimatedSize", (int)(estimatedKb / 1024), Microsoft.Win32.RegistryValueKind.DWord);
+                // Windows reads this value in KB.
+                k.SetValue("EstimatedSize", (int)(estimatedBytes / 1024), Microsoft.Win32.RegistryValueKind.DWord);
                 k.SetValue("NoModify", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, Microsoft.Win32.RegistryValueKind.DWord);
             }

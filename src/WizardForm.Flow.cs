@@ -30,7 +30,7 @@ namespace DorreTro {
             if (current == P.Finish || current == P.UFinish) { FinishAndClose(); return; }
             // Each page copies its controls into opts on leaving. Later pages and the summary
             // depend on that copy having been made.
-            if (!Leave(current)) return;
+            if (!LeavePage(current)) return;
             P next = NextOf(current);
             // The page being left is pushed onto the stack, so Back retraces the exact path taken,
             // including skipped pages.
@@ -53,7 +53,7 @@ namespace DorreTro {
         private bool Ask(string msg) { return MessageBox.Show(this, msg, this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; }
 
         // Valida la página actual; false si no se debe avanzar.
-        private bool Leave(P p) {
+        private bool LeavePage(P p) {
             switch (p) {
                 case P.Folder:
                     return ValidateFolder();

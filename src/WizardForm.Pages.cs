@@ -167,13 +167,12 @@ namespace DorreTro {
             // The upgrade note is shown only when there is something to upgrade. Text placed after
             // it moves down by 68 px.
             if (prevDir != null || manualCopy) {
-                // Despite the name, this holds the folder shown in the note: the registered
-                // folder, or the default folder where the manual copy was found.
-                string ver = prevDir ?? opts.InstallDir;
+                // The registered folder, or the default folder where the manual copy was found.
+                string folder = prevDir ?? opts.InstallDir;
                 Label note = Lbl((prevDir != null
                     ? "Se detectó JalneRio PuenteLAN " + prevVer + " instalado en:"
                     : "Se encontró una copia de PuenteLAN (sin instalador) en:")
-                    + "\r\n" + ver + "\r\n" + "El asistente la actualizará conservando la configuración, la identidad del equipo y los datos del servidor.", 240, y, 450, 64);
+                    + "\r\n" + folder + "\r\n" + "El asistente la actualizará conservando la configuración, la identidad del equipo y los datos del servidor.", 240, y, 450, 64);
                 note.ForeColor = Accent; note.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
                 p.Controls.Add(note); y += 68;
             }
