@@ -347,13 +347,13 @@ namespace DorreTro
                         // An existing saved key is never overwritten.
                         if (preloadedOrBlank && string.IsNullOrEmpty(curKey) && preloadedKey.Length > 0)
                         {
-                            Sys.IniSet(cfg, new System.Collections.Generic.Dictionary<string, string> { { "clave", Sys.ProtectClient(preloadedKey) } });
+                            Sys.IniSet(cfg, new Dictionary<string, string> { { "clave", Sys.ProtectClient(preloadedKey) } });
                             SetupLog.Write("Se agrego la clave del servidor precargado a la configuracion existente.");
                         }
                     }
                     else
                     {
-                        var opt = new System.Collections.Generic.Dictionary<string, string>();
+                        var opt = new Dictionary<string, string>();
                         if (o.ClientCustomServer)                       // el técnico eligió su propio servidor en la pantalla
                         {
                             opt["servidor"] = o.ClientServer.Trim();
@@ -430,7 +430,7 @@ namespace DorreTro
                 bool dataExisted = Directory.Exists(o.ServerDataDir());
                 Directory.CreateDirectory(o.ServerDataDir());
                 if (!dataExisted) Sys.RestrictDataDir(o.ServerDataDir());
-                var opt = new System.Collections.Generic.Dictionary<string, string>();
+                var opt = new Dictionary<string, string>();
                 opt["puerto"] = o.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // The key is written only on a requested change or a first configuration, so an
                 // upgrade keeps the stored one.
@@ -472,12 +472,11 @@ namespace DorreTro
             else if (start == ServerStart.Console)
             {
                 Sys.DeleteTask("PuenteLAN Servidor (ventana)");
-                string boot = "--config";
                 // Any key shorter than 8 characters, including none, triggers the warning; the
                 // task is still created.
                 if (appliedKey.Length < 8)
                     Warn("El servidor en segundo plano se configuró SIN clave de acceso.");
-                try { Sys.CreateBootTask("PuenteLAN Servidor", "Servidor de coordinación GaltevioSoft PuenteLAN (consola, sin iniciar sesión).", o.ServerConsoleExe(), boot); createdServerTask = true; }
+                try { Sys.CreateBootTask("PuenteLAN Servidor", "Servidor de coordinación GaltevioSoft PuenteLAN (consola, sin iniciar sesión).", o.ServerConsoleExe(), "--config"); createdServerTask = true; }
                 catch (Exception ex) { Warn(ex.Message); }
             }
             else

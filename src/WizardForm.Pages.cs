@@ -95,10 +95,10 @@ namespace DorreTro {
             lblTitle.SetBounds(22, 10, 560, 28);
             lblSub = new Label { AutoSize = false, ForeColor = Hint };
             lblSub.SetBounds(24, 40, 560, 22);
-            LogoBox headerLogo = new LogoBox();
+            headerLogo = new LogoBox();
             headerLogo.SetBounds(0, 8, 72, 56);
             header.Controls.Add(lblTitle); header.Controls.Add(lblSub); header.Controls.Add(headerLogo);
-            this.headerPanel = header; this.headerLogo = headerLogo;
+            this.headerPanel = header;
             // The logo is anchored to the right by hand, so it is repositioned whenever the
             // header's width changes.
             header.Resize += delegate { PlaceChrome(); };
