@@ -204,32 +204,7 @@ namespace DorreTro {
 
         private Panel BuildInfo() {
             Panel p = NewPage();
-            p.Controls.Add(ReadOnlyBox("INFORMACIÓN IMPORTANTE - LÉAME\n\n"
-                + "QUÉ SE PUEDE INSTALAR\n"
-                + "- JalneRio PuenteLAN (cliente): red LAN virtual entre PCs a través de Internet. Cada PC recibe una IP fija 10.250.x.x y los equipos de la misma red se ven como si estuvieran en la misma LAN (juegos «LAN», carpetas compartidas, Escritorio Remoto). Incluye acceso remoto al estilo Radmin: control total, solo ver, archivos, consola, chat, mensaje y apagado.\n"
-                + "- JalneRio PuenteLAN Servidor (con ventana): servidor de coordinación con ventana de administración. Va en UNA SOLA PC accesible desde Internet.\n"
-                + "- JalneRio PuenteLAN Servidor de consola: el mismo servidor sin ventana, para que funcione al arrancar Windows sin iniciar sesión.\n"
-                + "- Manuales de uso y configuración en PDF.\n\n"
-                + "¿QUÉ ELEGIR?\n"
-                + "- En cada PC que se va a conectar: solo el cliente.\n"
-                + "- En la PC que hace de servidor: el servidor (y también el cliente, si esa PC además se conecta a las redes; en ese caso el cliente usa 127.0.0.1:7600).\n\n"
-                + "REQUISITOS\n"
-                + "- Windows 10 / 11 de 64 bits, Windows Server 2012 R2 o superior, o Windows 7 SP1 / Server 2008 R2 SP1 con las actualizaciones de firma SHA-2 (KB4474419 y KB4490628). Windows Server 2008 sin R2 no es compatible.\n"
-                + "- .NET Framework 4.8 (Windows 10 y 11 ya lo incluyen).\n"
-                + "- Permisos de administrador: el cliente crea un adaptador de red virtual (driver Wintun, firmado por WireGuard LLC).\n"
-                + "- Servidor: puerto 7600 TCP y UDP accesible desde Internet (reenvío de puertos en el router, sin CGNAT).\n\n"
-                + "DÓNDE SE INSTALA\n"
-                + "- Programas: C:\\Program Files\\PuenteLAN (cliente) y C:\\Program Files\\PuenteLAN\\Servidor (servidor). Si elige otra carpeta, el instalador la protege para que solo los administradores puedan modificarla: PuenteLAN corre como administrador y su Servicio de soporte como SYSTEM.\n"
-                + "- Configuración e identidad del cliente: C:\\ProgramData\\PuenteLAN (solo administradores). El archivo identidad.dat identifica a la PC: si se borra, el servidor le asigna otra IP.\n"
-                + "- Datos del servidor: C:\\Program Files\\PuenteLAN\\Servidor\\datos-servidor. NO borre server.key: si cambia, los clientes detectan otra huella y rechazan la conexión.\n"
-                + "- Al actualizar, todos estos datos se conservan.\n\n"
-                + "SEGURIDAD\n"
-                + "- Archivos compartidos y Escritorio Remoto vienen bloqueados desde la VPN; se habilitan en Sistema → Configuración.\n"
-                + "- El acceso remoto está desactivado hasta que usted cree usuarios en Sistema → Acceso remoto a este equipo.\n"
-                + "- Defina una clave de acceso en el servidor y pásela solo a sus usuarios.\n\n"
-                + "DESINSTALAR\n"
-                + "- Desde «Aplicaciones y características» de Windows o desde el menú Inicio > JalneRio > Desinstalar JalneRio PuenteLAN. El asistente pregunta si desea eliminar también la configuración, la identidad y los datos del servidor.\n",
-                24, 8, 672, 380));
+            p.Controls.Add(ReadOnlyBox(Texts.Info, 24, 8, 672, 380));
             return p;
         }
 
